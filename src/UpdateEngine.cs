@@ -58,9 +58,10 @@ namespace CalreRo {
         }
 
         /// <summary>
-        /// This always returns false, so CheckedUri accepts https only.
+        /// True only for an http URL to this machine (loopback) on a channel that sets
+        /// allowDevelopmentHttp, so CheckedUri accepts https and, for development, local http.
         /// </summary>
-        bool LocalHttp(Uri uri){ return false; }
+        bool LocalHttp(Uri uri){ return channel.allowDevelopmentHttp && uri.Scheme=="http" && uri.IsLoopback; }
         Uri CheckedUri(string raw){ Uri uri; if(!Uri.TryCreate(raw,UriKind.Absolute,out uri) || (uri.Scheme!="https" && !LocalHttp(uri)) || uri.UserInfo.Length!=0 || uri.Fragment.Length!=0) throw new InvalidDataException("URL de atualização inválida."); return uri; }
         /// <summary>
         /// Redirects are not followed, and any status other than 200 is refused, so a redirect

@@ -56,8 +56,10 @@ namespace CalreRo.Tests {
 
     internal void SignAs(string path, string json) {
       Write(path, json);
-      Write(path + ".sig", Convert.ToBase64String(Key.SignData(Encoding.UTF8.GetBytes(json), "SHA256")));
+      Write(path + ".sig", Signature(json));
     }
+
+    internal static string Signature(string text) { return Convert.ToBase64String(Key.SignData(Encoding.UTF8.GetBytes(text), "SHA256")); }
 
     internal static string Json(object value) { return new JavaScriptSerializer().Serialize(value); }
 
