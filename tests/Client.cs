@@ -29,6 +29,12 @@ namespace CalreRo.Tests {
     /// <summary>Writes a client file and lists it in the manifest.</summary>
     internal void Put(string path, string content) {
       Write(path, content);
+      List(path, content);
+    }
+
+    /// <summary>Lists a file in the manifest, in place of an earlier entry for its path.</summary>
+    internal void List(string path, string content) {
+      Manifest.files.RemoveAll(file => file.path == path);
       Manifest.files.Add(Entry(path, content));
     }
 

@@ -47,8 +47,7 @@ namespace CalreRo.Tests {
     }
 
     static void Change(Client client, Server server, string path, string content) {
-      client.Manifest.files.RemoveAll(file => file.path == path);
-      client.Manifest.files.Add(Client.Entry(path, content));
+      client.List(path, content);
       server.Files["/files/" + path] = content;
     }
 

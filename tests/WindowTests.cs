@@ -1,0 +1,63 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace CalreRo.Tests {
+  public class WindowTests {
+    static readonly string Stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LORMEFEN Jogo.exe");
+
+    /// <summary>Opens the window as Program does and pumps events until the action button is enabled.</summary>
+    static UpdateWindow Open(Client client, out Button action) {
+      client.Sign();
+      UpdateWindow window = new UpdateWindow(client.Root, UpdateEngine.ReadChannel(client.Root));
+      action = (Button)typeof(UpdateWindow).GetField("action", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window);
+      window.Show();
+      Button button = action;
+      Pump(() => button.Enabled);
+      return window;
+    }
+
+    static void Pump(Func<bool> done) {
+      Stopwatch clock = Stopwatch.StartNew();
+      while (!done() && clock.Elapsed < TimeSpan.FromSeconds(30)) {
+        Application.DoEvents();
+        Thread.Sleep(10);
+      }
+      Assert.True(done());
+    }
+
+    [Fact]
+    public void JogarStartsTheGameAndClosesWhenItExits() {
+      using (Client client = new Client()) {
+        File.Copy(Stub, Path.Combine(client.Root, "LORMEFEN Jogo.exe"), true);
+        client.List("LORMEFEN Jogo.exe", File.ReadAllText(Stub));
+        Button action;
+        UpdateWindow window = Open(client, out action);
+        Assert.Equal("Jogar", action.Text);
+        action.PerformClick();
+        Pump(() => window.IsDisposed);
+      }
+    }
+
+    [Fact]
+    public void OffersToCheckAgainOrRetry() {
+      using (Client client = new Client()) {
+        client.Manifest.playable = false;
+        Button action;
+        using (UpdateWindow window = Open(client, out action)) Assert.Equal("Verificar novamente", action.Text);
+
+        client.Manifest.playable = true;
+        client.Write("init.lua", "print('mudou')");
+        using (UpdateWindow window = Open(client, out action)) {
+          Assert.Equal("Tentar novamente", action.Text);
+          Label version = (Label)typeof(UpdateWindow).GetField("version", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window);
+          Assert.Equal("Arquivos locais divergem e não há canal de download configurado.", version.AccessibleDescription);
+        }
+      }
+    }
+  }
+}
