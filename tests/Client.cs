@@ -12,13 +12,14 @@ namespace CalreRo.Tests {
   /// listed in a manifest that Sign() signs with the tests' own key pair, made at run time.
   /// </summary>
   public sealed class Client : IDisposable {
-    internal static readonly RSACryptoServiceProvider Key = new RSACryptoServiceProvider(2048);
+    static readonly RSACryptoServiceProvider Key = new RSACryptoServiceProvider(2048);
+    static readonly string PublicKey = Key.ToXmlString(false);
     internal readonly string Root = Path.Combine(Path.GetTempPath(), "calrero-" + Guid.NewGuid().ToString("N"));
     internal readonly Channel Channel = new Channel { title = "Teste", clientExe = "LORMEFEN Jogo.exe" };
     internal readonly Manifest Manifest = new Manifest { version = "1.0.14", release = 14, playable = true, files = new List<ManifestFile>() };
 
     internal Client() {
-      Runner.Trust(Key.ToXmlString(false));
+      Runner.Trust(PublicKey);
       Directory.CreateDirectory(Path.Combine(Root, "updates"));
       File.Copy(typeof(Channel).Assembly.Location, Path.Combine(Root, "CalreRo.exe"));
       Put("LORMEFEN Jogo.exe", "jogo");
@@ -65,7 +66,10 @@ namespace CalreRo.Tests {
       Write(path + ".sig", Signature(json));
     }
 
-    internal static string Signature(string text) { return Convert.ToBase64String(Key.SignData(Encoding.UTF8.GetBytes(text), "SHA256")); }
+    /// <summary>Tests run in parallel, and one key must not sign two texts at once.</summary>
+    internal static string Signature(string text) {
+      lock (Key) return Convert.ToBase64String(Key.SignData(Encoding.UTF8.GetBytes(text), "SHA256"));
+    }
 
     internal static string Json(object value) { return new JavaScriptSerializer().Serialize(value); }
 
@@ -74,7 +78,7 @@ namespace CalreRo.Tests {
       AppDomain domain = AppDomain.CreateDomain("client", null, new AppDomainSetup { ApplicationBase = Root });
       try {
         Runner runner = (Runner)domain.CreateInstanceFromAndUnwrap(typeof(Runner).Assembly.Location, typeof(Runner).FullName);
-        return runner.Main(Key.ToXmlString(false), args, out output, out error);
+        return runner.Main(PublicKey, args, out output, out error);
       } finally {
         AppDomain.Unload(domain);
       }
