@@ -5,6 +5,11 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
+using Xunit;
+
+// One test at a time: Main looks at every process named after the game, and the window needs the
+// one display.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace CalreRo.Tests {
   /// <summary>
@@ -66,10 +71,7 @@ namespace CalreRo.Tests {
       Write(path + ".sig", Signature(json));
     }
 
-    /// <summary>Tests run in parallel, and one key must not sign two texts at once.</summary>
-    internal static string Signature(string text) {
-      lock (Key) return Convert.ToBase64String(Key.SignData(Encoding.UTF8.GetBytes(text), "SHA256"));
-    }
+    internal static string Signature(string text) { return Convert.ToBase64String(Key.SignData(Encoding.UTF8.GetBytes(text), "SHA256")); }
 
     internal static string Json(object value) { return new JavaScriptSerializer().Serialize(value); }
 
