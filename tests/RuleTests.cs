@@ -71,7 +71,8 @@ namespace CalreRo.Tests {
 
     /// <summary>
     /// Each path is listed beside the client exe, init.lua and data/things.dat; an accepted one
-    /// is written too. A refused one would pass every other rule, so each row catches its own.
+    /// is written too. A refused one would pass the allowlist of folders and endings, so each row
+    /// rests on the rule it names rather than on the allowlist.
     /// INIT.LUA repeats init.lua in other case; null drops the client exe.
     /// </summary>
     [Theory]

@@ -11,14 +11,17 @@ namespace CalreRo.Tests {
     static readonly string Stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LORMEFEN Jogo.exe");
 
     /// <summary>Opens the window as Program does and pumps events until the action button is enabled.</summary>
-    static UpdateWindow Open(Client client, out Button action) {
+    static UpdateWindow Open(Client client) {
       client.Sign();
       UpdateWindow window = new UpdateWindow(client.Root, UpdateEngine.ReadChannel(client.Root));
-      action = (Button)typeof(UpdateWindow).GetField("action", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window);
+      Button action = Field<Button>(window, "action");
       window.Show();
-      Button button = action;
-      Pump(() => button.Enabled);
+      Pump(() => action.Enabled);
       return window;
+    }
+
+    static T Field<T>(UpdateWindow window, string name) {
+      return (T)typeof(UpdateWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window);
     }
 
     static void Pump(Func<bool> done) {
@@ -35,8 +38,8 @@ namespace CalreRo.Tests {
       using (Client client = new Client()) {
         File.Copy(Stub, Path.Combine(client.Root, "LORMEFEN Jogo.exe"), true);
         client.List("LORMEFEN Jogo.exe", File.ReadAllText(Stub));
-        Button action;
-        UpdateWindow window = Open(client, out action);
+        UpdateWindow window = Open(client);
+        Button action = Field<Button>(window, "action");
         Assert.Equal("Jogar", action.Text);
         action.PerformClick();
         Pump(() => window.IsDisposed);
@@ -47,15 +50,13 @@ namespace CalreRo.Tests {
     public void OffersToCheckAgainOrRetry() {
       using (Client client = new Client()) {
         client.Manifest.playable = false;
-        Button action;
-        using (UpdateWindow window = Open(client, out action)) Assert.Equal("Verificar novamente", action.Text);
+        using (UpdateWindow window = Open(client)) Assert.Equal("Verificar novamente", Field<Button>(window, "action").Text);
 
         client.Manifest.playable = true;
         client.Write("init.lua", "print('mudou')");
-        using (UpdateWindow window = Open(client, out action)) {
-          Assert.Equal("Tentar novamente", action.Text);
-          Label version = (Label)typeof(UpdateWindow).GetField("version", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window);
-          Assert.Equal("Arquivos locais divergem e não há canal de download configurado.", version.AccessibleDescription);
+        using (UpdateWindow window = Open(client)) {
+          Assert.Equal("Tentar novamente", Field<Button>(window, "action").Text);
+          Assert.Equal("Arquivos locais divergem e não há canal de download configurado.", Field<Label>(window, "version").AccessibleDescription);
         }
       }
     }
