@@ -13,9 +13,9 @@ namespace CalreRo {
         // Held with FileShare.None for the whole run, so a second launcher in this folder fails
         // here and takes the error path.
         using(FileStream sessionLock=new FileStream(Path.Combine(root,".lormefen-session.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)) {
-          Process[] installedGames=Process.GetProcessesByName("LORMEFEN Jogo");
-          for(int i=0;i<installedGames.Length;i++) {
-            Process process=installedGames[i];
+          Process[] runningGames=Process.GetProcessesByName("LORMEFEN Jogo");
+          for(int i=0;i<runningGames.Length;i++) {
+            Process process=runningGames[i];
             try {
               // Only a game started from this folder blocks. A same-named process elsewhere is
               // ignored.
