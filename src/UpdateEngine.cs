@@ -76,7 +76,7 @@ namespace CalreRo {
         Manifest LoadManifest(){
             byte[] content;
             if(!string.IsNullOrEmpty(channel.manifestUrl)){ Uri manifestUri=CheckedUri(channel.manifestUrl); report("Consultando atualização",2); content=ReadRemote(manifestUri,8388608); loadedSignature=Encoding.UTF8.GetString(ReadRemote(new Uri(manifestUri.AbsoluteUri+".sig"),8192)); BetaTrust.Verify(content,loadedSignature); }
-            else{ string remoteManifest=string.IsNullOrEmpty(channel.localManifest)?"updates/manifest.json":channel.localManifest; if(remoteManifest!="updates/manifest.json") throw new InvalidDataException("Manifesto local fora do canal."); content=File.ReadAllBytes(Path.Combine(root,"updates","manifest.json")); loadedSignature=File.ReadAllText(Path.Combine(root,"updates","manifest.json.sig")); BetaTrust.Verify(content,loadedSignature); }
+            else{ string localManifest=string.IsNullOrEmpty(channel.localManifest)?"updates/manifest.json":channel.localManifest; if(localManifest!="updates/manifest.json") throw new InvalidDataException("Manifesto local fora do canal."); content=File.ReadAllBytes(Path.Combine(root,"updates","manifest.json")); loadedSignature=File.ReadAllText(Path.Combine(root,"updates","manifest.json.sig")); BetaTrust.Verify(content,loadedSignature); }
             // The pinned hash is optional. When present, it must match in addition to the
             // signature.
             if(!string.IsNullOrEmpty(channel.manifestSha256)){
